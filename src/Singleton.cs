@@ -3,9 +3,9 @@ using UnityEngine;
 public abstract class Singleton<T> : ScriptableObject
     where T : ScriptableObject
 {
-    T _singleton;
+    static T _singleton;
 
-    public T singleton
+    public static T singleton
     {
         get
         {
