@@ -150,6 +150,15 @@ public class Child : IDisposable
 		Enter(Game.Control(screen, text, after));
 	}
 
+	public void Login(string name)
+	{
+		WaitFor(() => screen.Contains("<Login>"));
+		Enter(Game.Control(screen, "\"", "Name:") + " " + name);
+		Enter(Game.Control(screen, "\"", "Password:") + " secret");
+		Press("<Login>");
+		WaitFor(() => screen.Contains("Logged in as " + name));
+	}
+
 	public void WaitFor(Func<bool> condition, double seconds = 15)
 	{
 		Stopwatch watch = Stopwatch.StartNew();

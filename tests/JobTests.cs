@@ -159,11 +159,7 @@ public class JobTests : Game
 	{
 		using (Child defender = new Child(""))
 		{
-			defender.WaitFor(() => defender.screen.Contains("<Login>"));
-			defender.Enter("2 defender");
-			defender.Enter("3 secret");
-			defender.Press("<Login>");
-			defender.WaitFor(() => defender.screen.Contains("<Stop Moving>"));
+			defender.Login("defender");
 			defender.Press("<Stop Moving>");
 			defender.Press("<Buy 1 for 10 coin(s)>");
 			defender.WaitFor(() => defender.screen.Contains("Militia: 1  "));
@@ -201,11 +197,7 @@ public class JobTests : Game
 
 		using (Child other = new Child(""))
 		{
-			other.WaitFor(() => other.screen.Contains("<Login>"));
-			other.Enter("2 quitter");
-			other.Enter("3 secret");
-			other.Press("<Login>");
-			other.WaitFor(() => other.screen.Contains("Logged in as quitter"));
+			other.Login("quitter");
 		}
 		server.WaitFor(() => server.log.Contains("quitter didn't log out before they left! How rude."));
 	}

@@ -2,7 +2,7 @@
 // Photon server stand-in exchange over TCP. Each is an Op byte and its fields, sent in one write.
 using System.IO;
 
-public static class Wire
+static class Wire
 {
 	// Client to server: Connect(name), CreateRoom(room, properties), JoinRoom(room), LeaveRoom,
 	// Event(target actor or 0 for all others, payload).
