@@ -76,10 +76,15 @@ public static class PhotonNetwork
 			return;
 		}
 		link.tcp.Client.Shutdown(SocketShutdown.Send);
+		Drop();
+		events.Enqueue(() => Engine.Broadcast("OnDisconnectedFromPhoton"));
+	}
+
+	static void Drop()
+	{
 		link = null;
 		connected = false;
 		room = null;
-		events.Enqueue(() => Engine.Broadcast("OnDisconnectedFromPhoton"));
 	}
 
 	static bool Send(Wire.Op op, params object[] fields)
@@ -265,9 +270,7 @@ public static class PhotonNetwork
 			}
 			tcp.Close();
 			Post(() => {
-				link = null;
-				connected = false;
-				room = null;
+				Drop();
 				Engine.Broadcast("OnDisconnectedFromPhoton");
 			});
 		}

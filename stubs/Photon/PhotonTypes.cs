@@ -44,12 +44,11 @@ public class PhotonView : Photon.MonoBehaviour
 public class PhotonPlayer
 {
 	public readonly int ID;
-	public readonly bool isLocal;
 	public string name;
 
+	// PUN's form; the stand-in knows its local player by reference.
 	public PhotonPlayer(bool isLocal, int actorID, string name)
 	{
-		this.isLocal = isLocal;
 		ID = actorID;
 		this.name = name;
 	}
@@ -66,12 +65,11 @@ public class Room
 public class PhotonMessageInfo
 {
 	public readonly PhotonPlayer sender;
-	public readonly PhotonView photonView;
 
+	// PUN's form; the scripts read only the sender.
 	public PhotonMessageInfo(PhotonPlayer player, int timestamp, PhotonView view)
 	{
 		sender = player;
-		photonView = view;
 	}
 }
 
