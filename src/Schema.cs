@@ -227,6 +227,7 @@ public class PlayerData : ScriptableObject
         if (fort.garrisonedTroopCount > 0)
         {
             Debug.Log("Fort wins due to having troops remaining.");
+            AddTroopsToArmy(troopsToAttackWith);
         }
         else if (troopsToAttackWith.TroopCount() == 0)
         {

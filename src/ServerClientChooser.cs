@@ -8,11 +8,6 @@ public class ServerClientChooser : MonoBehaviour
     public int upperLeftX = 100;
     public int upperLeftY = 25;
 
-    void Start()
-    {
-        SelectClient();
-    }
-
     void OnGUI()
     {
         GUILayout.BeginArea(

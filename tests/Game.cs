@@ -28,6 +28,8 @@ public abstract class Game : IDisposable
 			Environment.SetEnvironmentVariable("PHOTON_SERVER", "127.0.0.1:" + ((IPEndPoint)photon.LocalEndpoint).Port);
 			new Thread(() => PhotonServer.Serve(photon)) { IsBackground = true }.Start();
 			scene = Scene.Build(false);
+			Step(() => Engine.screen != null && Engine.screen.Contains("<Server>"));
+			Press("<Client>");
 			Step(() => client.gameObject.activeSelf && Engine.screen.Contains("<Login>"));
 		}
 		server = new Child("server");
@@ -152,6 +154,8 @@ public class Child : IDisposable
 
 	public void Login(string name)
 	{
+		WaitFor(() => screen.Contains("<Server>"));
+		Press("<Client>");
 		WaitFor(() => screen.Contains("<Login>"));
 		Enter(Game.Control(screen, "\"", "Name:") + " " + name);
 		Enter(Game.Control(screen, "\"", "Password:") + " secret");

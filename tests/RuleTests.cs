@@ -57,6 +57,12 @@ public class BattleTests
 		Assert.Equal(1, fort.garrisonedTroops[1]);
 		Assert.Equal(1, fort.garrisonedTroopCount);
 		Assert.Equal(0, attacker.troopCounts.TroopCount());
+
+		//the archer holds again, and the militia that live through it go back to the army
+		attacker.troopCounts = Army.Create(new int[] { 2, 0, 0 });
+		attacker.AttackFort(fort, Army.Create(new int[] { 2, 0, 0 }));
+		Assert.Same(defender, fort.owner);
+		Assert.Equal(1, attacker.troopCounts[0]);
 	}
 
 	[Fact]
