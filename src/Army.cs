@@ -66,9 +66,9 @@ public class Army : ScriptableObject {
 		int toughness = 0;
 
 		for (int ii = 0; ii < GameState.PossibleTroops.Count; ++ii) {
-			Troop ringi = GameState.PossibleTroops[ii];
-			power += this[ii] * (onOffense ? ringi.AttackingStats : ringi.DefendingStats).Power;
-			toughness += this[ii] * (onOffense ? ringi.AttackingStats : ringi.DefendingStats).Toughness;
+			Troop troop = GameState.PossibleTroops[ii];
+			power += this[ii] * (onOffense ? troop.AttackingStats : troop.DefendingStats).Power;
+			toughness += this[ii] * (onOffense ? troop.AttackingStats : troop.DefendingStats).Toughness;
 		}
 		
 		return new Troop.PowerToughness(power, toughness);

@@ -110,8 +110,8 @@ public class Client : Photon.MonoBehaviour
         GUILayout.Label("Client!");
 		this.showGUI = GUILayout.Toggle(this.showGUI, "Show Debug Spew");
 		if (uiMessages.Count > 0 && this.showGUI) {
-			for (int viPtr = uiMessages.Count - 1; viPtr >= 0; --viPtr) {
-				GUILayout.Label(uiMessages[viPtr]);
+			for (int messagePtr = uiMessages.Count - 1; messagePtr >= 0; --messagePtr) {
+				GUILayout.Label(uiMessages[messagePtr]);
 			}
 		}
 	}

@@ -336,9 +336,9 @@ public class ClientGui : MonoBehaviour {
 		verticalDestPos = GUILayout.VerticalSlider(verticalDestPos, GameState.MinBounds.y, GameState.MaxBounds.y, GUILayout.Height(120));
 		GUILayout.Label(string.Format("y = {0}", verticalDestPos.ToString("F2")), GUILayout.ExpandWidth(false), GUILayout.Width(60));
 		GUILayout.EndHorizontal();
-		Vector2 distPos = new Vector2(horizontalDestPos, verticalDestPos);
-		if(GUILayout.Button(string.Format("Set Destination to {0}", distPos.ToString("F2")))) {
-			client.SetDestination(distPos);
+		Vector2 destPos = new Vector2(horizontalDestPos, verticalDestPos);
+		if(GUILayout.Button(string.Format("Set Destination to {0}", destPos.ToString("F2")))) {
+			client.SetDestination(destPos);
 			SetMessage(string.Format("Set destination to {0},{1}", horizontalDestPos, verticalDestPos));
 		}
 		if(GUILayout.Button("Stop Moving")) {
