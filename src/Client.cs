@@ -264,13 +264,13 @@ public class Client : Photon.MonoBehaviour
     {
         AddMessage("Now in room " + PhotonNetwork.room.name);
 
-        AddMessage(string.Format("Searching for host with name \"{0}\".", PhotonNetwork.room.customProperties["hostName"]));
+        AddMessage(string.Format("Searching for host with name \"{0}\".", PhotonNetwork.room.customProperties[Server.HostNameKey]));
 
         for (int playerPtr = 0; playerPtr < PhotonNetwork.otherPlayers.Length; ++playerPtr) {
 
             AddMessage(string.Format("Examining player #{0}, named \"{1}\".", playerPtr, PhotonNetwork.otherPlayers[playerPtr].name));
 
-            if (PhotonNetwork.otherPlayers[playerPtr].name.Equals(PhotonNetwork.room.customProperties["hostName"])) {
+            if (PhotonNetwork.otherPlayers[playerPtr].name.Equals(PhotonNetwork.room.customProperties[Server.HostNameKey])) {
 
                 AddMessage("Found the host.");
                 this.hostPlayer = PhotonNetwork.otherPlayers[playerPtr];
@@ -326,7 +326,7 @@ public class Client : Photon.MonoBehaviour
 
     void OnPhotonPlayerDisconnected(PhotonPlayer otherPlayer)
     {
-        if (otherPlayer.name.Equals(PhotonNetwork.room.customProperties["hostName"])) {
+        if (otherPlayer.name.Equals(PhotonNetwork.room.customProperties[Server.HostNameKey])) {
             AddMessage("Host disconnected, we've got to leave.");
             this.Disconnect();
         }
